@@ -153,11 +153,10 @@ public class ConcurrentHierarchyBuilder
 
                 studyNode.Instances.Add(seriesNode);
 
-                // seriesNode.FilePath is never set here, so this assigns null.
                 if (_isExpander)
                 {
                     // 展开列表的Tree，第一个选择节点设置FilePath显示到右侧
-                    rn.FilePath = seriesNode.FilePath;
+                    rn.FilePath = seriesNode.Instances.FirstOrDefault()?.FilePath;
                 }
                 
                 _isExpander = false;

@@ -1,6 +1,5 @@
 using DicomEditor.Models;
 using DicomEditor.Models.Data;
-using DicomEditor.Models.ElementModel;
 using DicomEditor.Properties;
 using FellowOakDicom;
 using FellowOakDicom.Imaging;

@@ -1,3 +1,4 @@
+using DicomEditor.Views;
 using DicomEditor.Views.Utility;
 using FellowOakDicom;
 using FellowOakDicom.Imaging;

@@ -1,5 +1,4 @@
 using DicomEditor.Models.Data;
-using DicomEditor.Resources.Locale;
 using FellowOakDicom;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;

@@ -152,7 +152,7 @@ namespace DicomEditor.ViewModels
                 else
                 {
                     Properties.Settings.Default.PatientNamePrefix = config.TagsConfig[0].NewValue;
-                    Properties.ViewSettings.Default.Save();
+                    Properties.Settings.Default.Save();
                 }
 
                 // Listeners on "config" get the config after the mask or the file is saved; the

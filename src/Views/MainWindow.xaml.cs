@@ -49,6 +49,17 @@ public partial class MainWindow : Window
         _mainWindowView.Dispose();
     }
 
+    private void MainWindow_OnSizeChanged(object sender, SizeChangedEventArgs e)
+    {
+        TitleBar.TryManuallyExitMaximizedMode(this, e);
+    }
+
+    private void TitleBar_OnMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        // The window has no system title bar, so it is dragged by the custom one.
+        DragMove();
+    }
+
     private void Image_MouseWheel(object sender, MouseWheelEventArgs e)
     {
         if (e.Delta == 0)

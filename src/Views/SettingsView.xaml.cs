@@ -15,7 +15,7 @@ public partial class SettingsView : Window
         InitializeComponent();
         // Uses the registered SettingsViewModel when one exists, otherwise builds one with its
         // dependencies resolved from the container.
-        DataContext = ActivatorUtilities.GetServiceOrCreateInstance<SettingsViewModel>(Utility.ServiceProviderFactory.ServiceProvider);
+        DataContext = ActivatorUtilities.GetServiceOrCreateInstance<SettingsViewModel>(DicomEditor.Utility.ServiceProviderFactory.ServiceProvider);
         Closed += SettingsView_Closed;
     }
 

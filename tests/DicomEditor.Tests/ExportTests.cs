@@ -1,0 +1,144 @@
+using DicomEditor.Models.Data;
+using DicomEditor.Properties;
+using DicomEditor.Utility;
+using FellowOakDicom;
+using Xunit;
+
+namespace DicomEditor.Tests;
+
+public class ExportTests
+{
+    private readonly DicomBatchProcessor _processor = new();
+    private readonly string _output;
+
+    public ExportTests() => _output = TestSetup.NewFolder();
+
+    private static void UseSettings(bool characterSet, bool rename, bool group, bool copyNonDicom)
+    {
+        Settings.Default.CharacterSet = characterSet;
+        Settings.Default.DicomFileIsReName = rename;
+        Settings.Default.CopyGroupBySeriesAndStudy = group;
+        Settings.Default.CopyNonDicomFiles = copyNonDicom;
+    }
+
+    private async Task<string> ExportAsync(EditTagConfigJson config, bool isShowConfigButtons = true)
+    {
+        await TestSetup.ImportAsync(_processor, TestSetup.ImportFolder);
+        await _processor.ProcessOutputFileAsync(config, isShowConfigButtons, _output, new CancellationTokenSource());
+        var root = Directory.GetDirectories(_output).Single();
+        Assert.StartsWith(config.ConfigName + "_", Path.GetFileName(root));
+        return root;
+    }
+
+    private static async Task<DicomFile> OpenSingleAsync(string root, string name) =>
+        await DicomFile.OpenAsync(Directory.GetFiles(root, name, SearchOption.AllDirectories).Single());
+
+    [Fact]
+    public async Task Default_masking_replaces_the_identifying_tags_and_groups_the_files()
+    {
+        UseSettings(characterSet: true, rename: false, group: true, copyNonDicom: true);
+        Settings.Default.PatientNamePrefix = "Anon";
+
+        var root = await ExportAsync(ConfigUtil.GetConfigInfoByNo("0"));
+
+        var first = await OpenSingleAsync(root, "first.dcm");
+        var second = await OpenSingleAsync(root, "second.dcm");
+        var frames = await OpenSingleAsync(root, "frames.dcm");
+        var data = first.Dataset;
+        var name = data.GetSingleValueOrDefault(DicomTag.PatientName, "");
+        Assert.Matches("^Anon[A-Z0-9]{10}$", name);
+        Assert.Equal(("O", "Anonymous"), (data.GetSingleValueOrDefault(DicomTag.PatientSex, ""),
+            data.GetSingleValueOrDefault(DicomTag.InstitutionName, "")));
+        Assert.True(data.Contains(DicomTag.PatientBirthDate));
+        Assert.False(data.TryGetSingleValue(DicomTag.PatientBirthDate, out string _));
+        Assert.False(data.Contains(DicomTag.Parse("(0010,1000)")));
+        // One patient keeps one new name and ID, one series one new UID; each instance gets its own.
+        Assert.Equal(name, second.Dataset.GetSingleValueOrDefault(DicomTag.PatientName, ""));
+        Assert.Equal(data.GetSingleValueOrDefault(DicomTag.PatientID, ""), second.Dataset.GetSingleValueOrDefault(DicomTag.PatientID, ""));
+        Assert.NotEqual("P1", data.GetSingleValueOrDefault(DicomTag.PatientID, ""));
+        var series = data.GetSingleValueOrDefault(DicomTag.SeriesInstanceUID, "");
+        Assert.NotEqual("1.2.3.1.1", series);
+        Assert.Equal(series, second.Dataset.GetSingleValueOrDefault(DicomTag.SeriesInstanceUID, ""));
+        var sop = data.GetSingleValueOrDefault(DicomTag.SOPInstanceUID, "");
+        Assert.NotEqual("1.2.3.1.1.1", sop);
+        Assert.NotEqual(sop, second.Dataset.GetSingleValueOrDefault(DicomTag.SOPInstanceUID, ""));
+        // The file's header follows the new UID, so no old UID stays in the copy.
+        Assert.Equal(sop, first.FileMetaInfo.GetSingleValueOrDefault(DicomTag.Parse("(0002,0003)"), ""));
+
+        // Stamped UTF-8: the GB18030 file's Chinese text survives the new character set.
+        Assert.Equal(("ISO_IR 192", "头部"), (frames.Dataset.GetSingleValueOrDefault(DicomTag.SpecificCharacterSet, ""),
+            frames.Dataset.GetSingleValueOrDefault(DicomTag.StudyDescription, "")));
+
+        var folders = Path.GetRelativePath(root, Path.GetDirectoryName(Directory.GetFiles(root, "first.dcm", SearchOption.AllDirectories)[0])!);
+        Assert.Matches($"^DicomFiles[/\\\\]{name}_\\.2\\.3\\.1[/\\\\]S1[/\\\\]Axial$", folders);
+        Assert.True(File.Exists(Path.Combine(root, "NoneDicomFiles", "import", "notes", "readme.txt")));
+    }
+
+    [Fact]
+    public async Task A_user_config_sets_and_removes_tags_and_renames_the_files()
+    {
+        UseSettings(characterSet: false, rename: true, group: false, copyNonDicom: false);
+        var config = new EditTagConfigJson
+        {
+            ConfigNo = "5", ConfigName = "mine", TagsConfig =
+            [
+                new EditTagModel { Value = "(0010,0010)", ActionCode = "U", NewValue = "Wang^Wu" },
+                new EditTagModel { Value = "(0008,1030)", ActionCode = "U", NewValue = "胸部" },
+                new EditTagModel { Value = "(0010,1000)", ActionCode = "X" }
+            ]
+        };
+
+        var root = await ExportAsync(config);
+
+        var files = Directory.GetFiles(root);
+        Assert.Equal(3, files.Length);
+        Assert.All(files, f => Assert.Matches(@"^\d{6}\.dcm$", Path.GetFileName(f)));
+        var datasets = files.Select(f => DicomFile.OpenAsync(f).Result.Dataset).ToList();
+        Assert.All(datasets, d => Assert.Equal("Wang^Wu", d.GetSingleValueOrDefault(DicomTag.PatientName, "")));
+        Assert.All(datasets, d => Assert.False(d.Contains(DicomTag.Parse("(0010,1000)"))));
+
+        // Without the UTF-8 stamp the GB18030 file keeps its own character set for the new text.
+        var frames = datasets.Single(d => d.GetSingleValueOrDefault(DicomTag.SOPInstanceUID, "") == "1.2.3.2.1.1");
+        Assert.Equal(("GB18030", "胸部"), (frames.GetSingleValueOrDefault(DicomTag.SpecificCharacterSet, ""),
+            frames.GetSingleValueOrDefault(DicomTag.StudyDescription, "")));
+    }
+
+    [Fact]
+    public async Task A_user_config_is_not_applied_while_the_config_buttons_are_hidden()
+    {
+        UseSettings(characterSet: false, rename: false, group: false, copyNonDicom: false);
+        var config = new EditTagConfigJson
+        {
+            ConfigNo = "5", ConfigName = "mine",
+            TagsConfig = [new EditTagModel { Value = "(0010,0010)", ActionCode = "U", NewValue = "Wang^Wu" }]
+        };
+
+        var root = await ExportAsync(config, isShowConfigButtons: false);
+
+        var first = await OpenSingleAsync(root, "first.dcm");
+        Assert.Equal("Li^Lei", first.Dataset.GetSingleValueOrDefault(DicomTag.PatientName, ""));
+    }
+
+    [Fact]
+    public async Task Exporting_before_any_import_is_refused()
+    {
+        var error = await Assert.ThrowsAsync<Exception>(() =>
+            _processor.ProcessOutputFileAsync(ConfigUtil.GetConfigInfoByNo("0"), true, _output, new CancellationTokenSource()));
+
+        Assert.Equal("没有导入可处理的dicom文件夹", error.Message);
+        Assert.Empty(Directory.GetDirectories(_output));
+    }
+
+    [Fact]
+    public void Sensitive_tags_of_a_config_are_listed_for_confirmation()
+    {
+        var helper = new TagActionHelper();
+
+        var text = helper.CheckForSensitiveTags([new EditTagModel { Value = "(0010,0010)" }, new EditTagModel { Value = "(0010,1000)" }]);
+
+        Assert.StartsWith("配置中存在以下会影响dicom分类的敏感标签", text);
+        Assert.Contains("(0010,0010)   Patient Name", text);
+        Assert.DoesNotContain("(0010,1000)", text);
+        Assert.Equal("", helper.CheckForSensitiveTags([new EditTagModel { Value = "(0010,1000)" }]));
+    }
+}
