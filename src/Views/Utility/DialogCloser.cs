@@ -1,6 +1,6 @@
 /*
- * An attached property bound to a view model's DialogResult: when it becomes true or false, the
- * owning window's DialogResult is set to it, which closes the dialog.
+ * An attached property, set on a dialog window and bound to its view model's DialogResult: when it
+ * becomes true or false, the window's DialogResult is set to it, which closes the dialog.
  */
 using System.Windows;
 
@@ -26,7 +26,7 @@ public static class DialogCloser
 
     private static void OnDialogResultChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        if (e.NewValue is bool result && Window.GetWindow(d) is { } window)
+        if (e.NewValue is bool result && d is Window window)
         {
             window.DialogResult = result;
         }
