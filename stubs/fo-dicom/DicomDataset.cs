@@ -15,7 +15,7 @@ public abstract class DicomItem
     }
 
     public DicomTag Tag { get; }
-    public DicomVR ValueRepresentation { get; }
+    internal DicomVR ValueRepresentation { get; }
 }
 
 /// <summary>
@@ -147,8 +147,8 @@ public class DicomFragmentSequence : DicomItem
     }
 
     /// <summary>The first item: the basic offset table, often empty.</summary>
-    public byte[] OffsetTable { get; internal set; } = [];
-    public List<byte[]> Fragments { get; } = new();
+    internal byte[] OffsetTable { get; set; } = [];
+    internal List<byte[]> Fragments { get; } = new();
 }
 
 public class DicomDataset : IEnumerable<DicomItem>

@@ -7,7 +7,7 @@ namespace FellowOakDicom;
 
 public sealed class DicomTag : IEquatable<DicomTag>, IComparable<DicomTag>
 {
-    public DicomTag(ushort group, ushort element)
+    internal DicomTag(ushort group, ushort element)
     {
         Group = group;
         Element = element;
@@ -38,13 +38,13 @@ public sealed class DicomTag : IEquatable<DicomTag>, IComparable<DicomTag>
     public static bool operator ==(DicomTag? a, DicomTag? b) => a is null ? b is null : a.Equals(b);
     public static bool operator !=(DicomTag? a, DicomTag? b) => !(a == b);
 
-    public static readonly DicomTag FileMetaInformationGroupLength = new(0x0002, 0x0000);
-    public static readonly DicomTag FileMetaInformationVersion = new(0x0002, 0x0001);
-    public static readonly DicomTag MediaStorageSOPClassUID = new(0x0002, 0x0002);
-    public static readonly DicomTag MediaStorageSOPInstanceUID = new(0x0002, 0x0003);
-    public static readonly DicomTag TransferSyntaxUID = new(0x0002, 0x0010);
+    internal static readonly DicomTag FileMetaInformationGroupLength = new(0x0002, 0x0000);
+    internal static readonly DicomTag FileMetaInformationVersion = new(0x0002, 0x0001);
+    internal static readonly DicomTag MediaStorageSOPClassUID = new(0x0002, 0x0002);
+    internal static readonly DicomTag MediaStorageSOPInstanceUID = new(0x0002, 0x0003);
+    internal static readonly DicomTag TransferSyntaxUID = new(0x0002, 0x0010);
     public static readonly DicomTag SpecificCharacterSet = new(0x0008, 0x0005);
-    public static readonly DicomTag SOPClassUID = new(0x0008, 0x0016);
+    internal static readonly DicomTag SOPClassUID = new(0x0008, 0x0016);
     public static readonly DicomTag SOPInstanceUID = new(0x0008, 0x0018);
     public static readonly DicomTag InstitutionName = new(0x0008, 0x0080);
     public static readonly DicomTag StudyDescription = new(0x0008, 0x1030);
@@ -59,25 +59,25 @@ public sealed class DicomTag : IEquatable<DicomTag>, IComparable<DicomTag>
     public static readonly DicomTag StudyID = new(0x0020, 0x0010);
     public static readonly DicomTag SeriesNumber = new(0x0020, 0x0011);
     public static readonly DicomTag InstanceNumber = new(0x0020, 0x0013);
-    public static readonly DicomTag SamplesPerPixel = new(0x0028, 0x0002);
-    public static readonly DicomTag PhotometricInterpretation = new(0x0028, 0x0004);
-    public static readonly DicomTag PlanarConfiguration = new(0x0028, 0x0006);
-    public static readonly DicomTag NumberOfFrames = new(0x0028, 0x0008);
-    public static readonly DicomTag Rows = new(0x0028, 0x0010);
-    public static readonly DicomTag Columns = new(0x0028, 0x0011);
-    public static readonly DicomTag BitsAllocated = new(0x0028, 0x0100);
-    public static readonly DicomTag BitsStored = new(0x0028, 0x0101);
-    public static readonly DicomTag PixelRepresentation = new(0x0028, 0x0103);
-    public static readonly DicomTag WindowCenter = new(0x0028, 0x1050);
-    public static readonly DicomTag WindowWidth = new(0x0028, 0x1051);
-    public static readonly DicomTag RescaleIntercept = new(0x0028, 0x1052);
-    public static readonly DicomTag RescaleSlope = new(0x0028, 0x1053);
+    internal static readonly DicomTag SamplesPerPixel = new(0x0028, 0x0002);
+    internal static readonly DicomTag PhotometricInterpretation = new(0x0028, 0x0004);
+    internal static readonly DicomTag PlanarConfiguration = new(0x0028, 0x0006);
+    internal static readonly DicomTag NumberOfFrames = new(0x0028, 0x0008);
+    internal static readonly DicomTag Rows = new(0x0028, 0x0010);
+    internal static readonly DicomTag Columns = new(0x0028, 0x0011);
+    internal static readonly DicomTag BitsAllocated = new(0x0028, 0x0100);
+    internal static readonly DicomTag BitsStored = new(0x0028, 0x0101);
+    internal static readonly DicomTag PixelRepresentation = new(0x0028, 0x0103);
+    internal static readonly DicomTag WindowCenter = new(0x0028, 0x1050);
+    internal static readonly DicomTag WindowWidth = new(0x0028, 0x1051);
+    internal static readonly DicomTag RescaleIntercept = new(0x0028, 0x1052);
+    internal static readonly DicomTag RescaleSlope = new(0x0028, 0x1053);
     public static readonly DicomTag ImageHorizontalFlip = new(0x0070, 0x0041);
     public static readonly DicomTag ImageRotation = new(0x0070, 0x0042);
     public static readonly DicomTag PixelData = new(0x7FE0, 0x0010);
     public static readonly DicomTag Item = new(0xFFFE, 0xE000);
-    public static readonly DicomTag ItemDelimitationItem = new(0xFFFE, 0xE00D);
-    public static readonly DicomTag SequenceDelimitationItem = new(0xFFFE, 0xE0DD);
+    internal static readonly DicomTag ItemDelimitationItem = new(0xFFFE, 0xE00D);
+    internal static readonly DicomTag SequenceDelimitationItem = new(0xFFFE, 0xE0DD);
 }
 
 public sealed class DicomDictionaryEntry
@@ -114,7 +114,7 @@ public sealed class DicomDictionary : IEnumerable<DicomDictionaryEntry>
         }
     }
 
-    public DicomDictionaryEntry this[DicomTag tag] =>
+    internal DicomDictionaryEntry this[DicomTag tag] =>
         _entries.TryGetValue(tag, out var entry) ? entry : new DicomDictionaryEntry(tag, "Unknown", [DicomVR.UN]);
 
     public IEnumerator<DicomDictionaryEntry> GetEnumerator() => _entries.Values.GetEnumerator();
@@ -268,40 +268,40 @@ public sealed class DicomVR
     /// <summary>OB, OD, OF, OL, OV, OW and UN: a run of binary words.</summary>
     internal bool IsOther => Code[0] == 'O' || Code == "UN";
 
-    public static readonly DicomVR AE = new("AE", 16, 0, false);
-    public static readonly DicomVR AS = new("AS", 4, 0, false);
-    public static readonly DicomVR AT = new("AT", 0, 4, false);
-    public static readonly DicomVR CS = new("CS", 16, 0, false);
-    public static readonly DicomVR DA = new("DA", 8, 0, false);
-    public static readonly DicomVR DS = new("DS", 16, 0, false);
-    public static readonly DicomVR DT = new("DT", 26, 0, false);
-    public static readonly DicomVR FD = new("FD", 0, 8, false);
-    public static readonly DicomVR FL = new("FL", 0, 4, false);
-    public static readonly DicomVR IS = new("IS", 12, 0, false);
-    public static readonly DicomVR LO = new("LO", 64, 0, false);
-    public static readonly DicomVR LT = new("LT", 10240, 0, false);
-    public static readonly DicomVR OB = new("OB", 0, 1, true);
-    public static readonly DicomVR OD = new("OD", 0, 8, true);
-    public static readonly DicomVR OF = new("OF", 0, 4, true);
-    public static readonly DicomVR OL = new("OL", 0, 4, true);
-    public static readonly DicomVR OV = new("OV", 0, 8, true);
-    public static readonly DicomVR OW = new("OW", 0, 2, true);
-    public static readonly DicomVR PN = new("PN", 64, 0, false);
-    public static readonly DicomVR SH = new("SH", 16, 0, false);
-    public static readonly DicomVR SL = new("SL", 0, 4, false);
-    public static readonly DicomVR SQ = new("SQ", 0, 0, true);
-    public static readonly DicomVR SS = new("SS", 0, 2, false);
-    public static readonly DicomVR ST = new("ST", 1024, 0, false);
-    public static readonly DicomVR SV = new("SV", 0, 8, true);
-    public static readonly DicomVR TM = new("TM", 14, 0, false);
-    public static readonly DicomVR UC = new("UC", 0, 0, true);
-    public static readonly DicomVR UI = new("UI", 64, 0, false);
-    public static readonly DicomVR UL = new("UL", 0, 4, false);
-    public static readonly DicomVR UN = new("UN", 0, 1, true);
-    public static readonly DicomVR UR = new("UR", 0, 0, true);
-    public static readonly DicomVR US = new("US", 0, 2, false);
-    public static readonly DicomVR UT = new("UT", 0, 0, true);
-    public static readonly DicomVR UV = new("UV", 0, 8, true);
+    internal static readonly DicomVR AE = new("AE", 16, 0, false);
+    internal static readonly DicomVR AS = new("AS", 4, 0, false);
+    internal static readonly DicomVR AT = new("AT", 0, 4, false);
+    internal static readonly DicomVR CS = new("CS", 16, 0, false);
+    internal static readonly DicomVR DA = new("DA", 8, 0, false);
+    internal static readonly DicomVR DS = new("DS", 16, 0, false);
+    internal static readonly DicomVR DT = new("DT", 26, 0, false);
+    internal static readonly DicomVR FD = new("FD", 0, 8, false);
+    internal static readonly DicomVR FL = new("FL", 0, 4, false);
+    internal static readonly DicomVR IS = new("IS", 12, 0, false);
+    internal static readonly DicomVR LO = new("LO", 64, 0, false);
+    internal static readonly DicomVR LT = new("LT", 10240, 0, false);
+    internal static readonly DicomVR OB = new("OB", 0, 1, true);
+    internal static readonly DicomVR OD = new("OD", 0, 8, true);
+    internal static readonly DicomVR OF = new("OF", 0, 4, true);
+    internal static readonly DicomVR OL = new("OL", 0, 4, true);
+    internal static readonly DicomVR OV = new("OV", 0, 8, true);
+    internal static readonly DicomVR OW = new("OW", 0, 2, true);
+    internal static readonly DicomVR PN = new("PN", 64, 0, false);
+    internal static readonly DicomVR SH = new("SH", 16, 0, false);
+    internal static readonly DicomVR SL = new("SL", 0, 4, false);
+    internal static readonly DicomVR SQ = new("SQ", 0, 0, true);
+    internal static readonly DicomVR SS = new("SS", 0, 2, false);
+    internal static readonly DicomVR ST = new("ST", 1024, 0, false);
+    internal static readonly DicomVR SV = new("SV", 0, 8, true);
+    internal static readonly DicomVR TM = new("TM", 14, 0, false);
+    internal static readonly DicomVR UC = new("UC", 0, 0, true);
+    internal static readonly DicomVR UI = new("UI", 64, 0, false);
+    internal static readonly DicomVR UL = new("UL", 0, 4, false);
+    internal static readonly DicomVR UN = new("UN", 0, 1, true);
+    internal static readonly DicomVR UR = new("UR", 0, 0, true);
+    internal static readonly DicomVR US = new("US", 0, 2, false);
+    internal static readonly DicomVR UT = new("UT", 0, 0, true);
+    internal static readonly DicomVR UV = new("UV", 0, 8, true);
 
     internal static DicomVR Parse(string code) =>
         ByCode.TryGetValue(code, out var vr) ? vr : throw new FormatException($"未知的值表示（VR）：{code}");

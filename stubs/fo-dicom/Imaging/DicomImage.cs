@@ -168,7 +168,7 @@ public class WPFImageManager : IImageManager
 }
 
 /// <summary>As&lt;T&gt;() gives a frozen WriteableBitmap (also usable as BitmapSource or ImageSource).</summary>
-public class WPFImage : IImage
+internal class WPFImage : IImage
 {
     private readonly int _width;
     private readonly int _height;
