@@ -120,6 +120,23 @@ public class ExportTests
     }
 
     [Fact]
+    public async Task Grouping_numbers_a_taken_series_folder_and_reports_a_file_it_cannot_classify()
+    {
+        UseSettings(characterSet: false, rename: false, group: true, copyNonDicom: false);
+        var errors = new List<string>();
+        _processor.ErrorOccurred += errors.Add;
+        await TestSetup.ImportAsync(_processor, Path.Combine(AppContext.BaseDirectory, "Data", "series"));
+
+        await _processor.ProcessOutputFileAsync(ConfigUtil.GetConfigInfoByNo("1"), true, _output, new CancellationTokenSource());
+
+        var study = Directory.GetDirectories(_output, "S5", SearchOption.AllDirectories).Single();
+        Assert.Equal(["Axial", "Axial_1"], Directory.GetDirectories(study).Select(Path.GetFileName).Order());
+        var error = Assert.Single(errors);
+        Assert.Contains("c.dcm", error);
+        Assert.EndsWith("Series description is missing in the DICOM dataset.", error);
+    }
+
+    [Fact]
     public async Task Exporting_before_any_import_is_refused()
     {
         var error = await Assert.ThrowsAsync<Exception>(() =>

@@ -59,3 +59,12 @@ image("import/p2/frames.dcm", ExplicitVRLittleEndian, "GB18030", "张三", "1.2.
 os.makedirs("import/notes", exist_ok=True)
 with open("import/notes/readme.txt", "w") as f:
     f.write("not a DICOM file\n")
+
+# One study whose two series share a description, and a third without one.
+study5 = dict(PatientID="P5", StudyInstanceUID="1.2.3.5", StudyID="S5", StudyDescription="Spine")
+image("series/a.dcm", ExplicitVRLittleEndian, None, "Zhao^Liu", "1.2.3.5.1.1", 1,
+      SeriesInstanceUID="1.2.3.5.1", SeriesNumber=1, SeriesDescription="Axial", **study5)
+image("series/b.dcm", ExplicitVRLittleEndian, None, "Zhao^Liu", "1.2.3.5.2.1", 1,
+      SeriesInstanceUID="1.2.3.5.2", SeriesNumber=2, SeriesDescription="Axial", **study5)
+image("series/c.dcm", ExplicitVRLittleEndian, None, "Zhao^Liu", "1.2.3.5.3.1", 1,
+      SeriesInstanceUID="1.2.3.5.3", SeriesNumber=3, **study5)
