@@ -99,7 +99,7 @@ internal static class DicomFileWriter
             writer.Write(checked((ushort)length));
     }
 
-    private static void WriteItemTag(BinaryWriter writer, DicomTag tag, uint length)
+    internal static void WriteItemTag(BinaryWriter writer, DicomTag tag, uint length)
     {
         writer.Write(tag.Group);
         writer.Write(tag.Element);

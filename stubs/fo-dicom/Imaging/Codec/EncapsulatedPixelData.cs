@@ -1,6 +1,7 @@
 // Stand-in for fo-dicom (FellowOakDicom): encapsulated (compressed) pixel data, read and written as
 // its items; the stand-in decodes no compression.
 using FellowOakDicom.IO.Reader;
+using FellowOakDicom.IO.Writer;
 using System.IO;
 
 namespace FellowOakDicom.Imaging.Codec;
@@ -34,18 +35,11 @@ internal static class EncapsulatedPixelData
     {
         foreach (var bytes in sequence.Fragments.Prepend(sequence.OffsetTable))
         {
-            WriteHeader(writer, DicomTag.Item, (uint)(bytes.Length + bytes.Length % 2));
+            DicomFileWriter.WriteItemTag(writer, DicomTag.Item, (uint)(bytes.Length + bytes.Length % 2));
             writer.Write(bytes);
             if (bytes.Length % 2 == 1)
                 writer.Write((byte)0);
         }
-        WriteHeader(writer, DicomTag.SequenceDelimitationItem, 0);
-    }
-
-    private static void WriteHeader(BinaryWriter writer, DicomTag tag, uint length)
-    {
-        writer.Write(tag.Group);
-        writer.Write(tag.Element);
-        writer.Write(length);
+        DicomFileWriter.WriteItemTag(writer, DicomTag.SequenceDelimitationItem, 0);
     }
 }
