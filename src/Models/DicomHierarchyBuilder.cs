@@ -42,12 +42,11 @@ public class ConcurrentHierarchyBuilder
 
         var series = study.Series.GetOrAdd(seriesKey, _ => new SeriesNode { DisplayName = seriesKey.Item1 });
 
-        // Convert.ToInt16 throws on text that is not a number or is outside -32768..32767, and
-        // gives 0 for null.
+        // Text that is empty, null or not a whole number gives 0.
         series.Instances.Add(new InstanceNode
         {
             Uid = sopInstanceUid, FilePath = filePath,
-            InstanceNumber = Convert.ToInt16(instanceNumber), DisplayName = Path.GetFileName(filePath)
+            InstanceNumber = int.TryParse(instanceNumber, out var number) ? number : 0, DisplayName = Path.GetFileName(filePath)
         });
     }
 

@@ -32,6 +32,9 @@ namespace DicomEditor.Utility
         
         private ConcurrentBag<string> _dicomPathBag = new ConcurrentBag<string>();
 
+        // The imported folder, so an export without renaming or grouping keeps each file's folder.
+        private Uri? _importUri;
+
 
         // 事件：进度变更（与图片处理逻辑解耦）
         public event Action<string>? ProgressUpdated;
@@ -172,6 +175,7 @@ namespace DicomEditor.Utility
             // The export list is replaced only once the stream has been fully consumed;
             // ProcessOutputFileAsync relies on this bag and refuses to run while it is empty.
             _dicomPathBag = hierarchy.GetPathBag();
+            _importUri = uri;
         }
 
         public async Task<DicomImageAndItemsInfo> GetImageInfoByPathAsync(RootNode instance)
@@ -287,10 +291,11 @@ namespace DicomEditor.Utility
                 tagActionHelper.ApplyTagConfigurations(currentConfig.TagsConfig, dataset);
             }
 
-            // 计算输出路径
+            // 计算输出路径; files keeping their names keep their imported folder, so same-named
+            // files of different folders do not overwrite each other.
             string resultPath = groupBySeries
                 ? Path.Combine(rootPath, "DicomFiles", classifier.GetDirectoryStructure(dataset))
-                : rootPath;
+                : renameFiles ? rootPath : Path.Combine(rootPath, GetNonDicomFileModel(item, _importUri!).FileRelativeFolder);
 
             // 确保目录存在
             Directory.CreateDirectory(resultPath);

@@ -311,12 +311,13 @@ public class DicomClassifier : IDisposable
 
     private string SanitizeFolderName(string inputFolderName)
     {
-        // Only removes characters Windows rejects in file names; control characters and trailing
-        // dots or spaces pass through.
+        // Removes characters Windows rejects in file names and the trailing dots and spaces it
+        // drops, so a name of dots alone such as ".." is empty and cannot climb out of the output
+        // folder; control characters pass through.
         string invalidChars = @"[<>:""/\\|?*]";
         string replacement = "";
 
-        string sanitized = Regex.Replace(inputFolderName, invalidChars, replacement);
+        string sanitized = Regex.Replace(inputFolderName, invalidChars, replacement).TrimEnd('.', ' ');
 
         if (string.IsNullOrEmpty(sanitized))
         {

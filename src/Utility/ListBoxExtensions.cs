@@ -93,7 +93,7 @@ public static class ListBoxExtensions
             {
                 // The command runs on every scroll change inside the threshold, so CanExecute must
                 // turn false while a load is in progress.
-                if (loadMoreCommand.CanExecute(null))
+                if (loadMoreCommand?.CanExecute(null) == true)
                 {
                     loadMoreCommand.Execute(null);
                 }

@@ -151,10 +151,11 @@ namespace DicomEditor.Utility
                                 checkKeys, code);
                             break;
 
+                        case "(0020,000D)":
                         case "(0020,000E)":
-                            // The original series UID is the outer key, so every file of one
-                            // series gets the same new UID.
-                            dataset.TryGetSingleValue(DicomTag.SeriesInstanceUID, out string suid);
+                            // The original study or series UID is the outer key, so every file of
+                            // one study or series gets the same new UID.
+                            dataset.TryGetSingleValue(dtag, out string suid);
                             value = AddDictionaryValueByVr(
                                 key: suid, subKey: tag.Value,
                                 currentValue: originalValue, vrCode: code);
@@ -171,7 +172,7 @@ namespace DicomEditor.Utility
                             // Patient ID is rewritten with the Patient Name branch using the same
                             // patient key, so both stay consistent per patient.
                             var duplicateTagKey = DicomTag.Parse(DuplicateTags.Keys.First());
-                            if (dataset.Contains(dtag))
+                            if (dataset.Contains(duplicateTagKey))
                             {
                                 dataset.TryGetSingleValue<string>(duplicateTagKey, out var duplicateTagValue);
                                 var duplicateNewValue = AddDictionaryValueByVr(checkKeys, DuplicateTags.Keys.First(), duplicateTagValue, "LO");
@@ -237,7 +238,8 @@ namespace DicomEditor.Utility
                     var dtag = DicomTag.Parse(tag.Value);
                     if (!dataset.Contains(dtag))
                         continue;
-                    originalValue = dataset.GetSingleValueOrDefault(dtag, "");
+                    // The whole value is copied, so a tag of several values keeps them all.
+                    dataset.TryGetString(dtag, out originalValue);
                     resultDataset.AddOrUpdate(dtag, originalValue);
                 }
                 catch (Exception ex)

@@ -160,8 +160,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Searches forward when scrolling up and backward when scrolling down for the nearest level-2
-    /// row, landing next to it. If none is found, the index stays unchanged.
+    /// Goes on in the scroll direction, up when scrolling up and down when scrolling down, to the
+    /// nearest row that is not level 2. If none is found, the index stays unchanged.
     /// </summary>
     private int SkipLevel2Node(int currentIndex, bool isScrollingUp)
     {
@@ -169,22 +169,22 @@ public partial class MainWindow : Window
 
         if (isScrollingUp)
         {
-            for (int i = currentIndex + 1; i < DataGrid.Items.Count; i++)
+            for (int i = currentIndex - 1; i >= 0; i--)
             {
-                if (DataGrid.Items[i] is RootNode { Level: 2 })
+                if (DataGrid.Items[i] is not RootNode { Level: 2 })
                 {
-                    newIndex = i - 1;
+                    newIndex = i;
                     break;
                 }
             }
         }
         else
         {
-            for (int i = currentIndex - 1; i >= 0; i--)
+            for (int i = currentIndex + 1; i < DataGrid.Items.Count; i++)
             {
-                if (DataGrid.Items[i] is RootNode { Level: 2 })
+                if (DataGrid.Items[i] is not RootNode { Level: 2 })
                 {
-                    newIndex = i + 1;
+                    newIndex = i;
                     break;
                 }
             }

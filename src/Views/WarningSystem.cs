@@ -2,8 +2,8 @@
  * Shows dialogs and snackbar messages for the rest of the app. ShowDialog looks up a message by
  * resource key, formats it and hands it to ShowDialogString. ShowDialogString builds the dialog on
  * the UI thread and either blocks for the user's answer or shows the window modeless. Snackbar
- * messages do nothing until SetSnackbar supplies a control, and each new message clears the queued
- * ones.
+ * messages are looked up and formatted the same way, do nothing until SetSnackbar supplies a
+ * control, and each new message clears the queued ones.
  */
 using System;
 using System.Windows;
@@ -87,7 +87,7 @@ public class WarningSystem : IWarningSystem
             _snackbar?.MessageQueue?.Clear();
             // Clearing first means only the newest message is shown; duration sets how long it
             // stays.
-            _snackbar?.MessageQueue?.Enqueue(index, null, null, null, false, false, duration);
+            _snackbar?.MessageQueue?.Enqueue(FormatMessage(index, args), null, null, null, false, false, duration);
         }
         catch (Exception e)
         {
@@ -100,11 +100,28 @@ public class WarningSystem : IWarningSystem
         try
         {
             _snackbar?.MessageQueue?.Clear();
-            _snackbar?.MessageQueue?.Enqueue(index);
+            _snackbar?.MessageQueue?.Enqueue(FormatMessage(index, args));
         }
         catch (Exception e)
         {
             _logger.LogError("Error AddSnackbarMessage, error = {e}", e);
+        }
+    }
+
+    /// <summary>
+    /// The resource text for the key, else the key itself, formatted with args as ShowDialog does;
+    /// a format mismatch leaves the text unformatted.
+    /// </summary>
+    private static string FormatMessage(string index, object[] args)
+    {
+        var message = $"{Application.Current.TryFindResource(index) ?? index}";
+        try
+        {
+            return string.Format(message, args);
+        }
+        catch (FormatException)
+        {
+            return message;
         }
     }
 

@@ -15,21 +15,23 @@ public class CopyTests
     private static readonly EditTagConfigJson Config = new()
     {
         ConfigNo = "5", ConfigName = "copy",
-        TagsConfig = [new EditTagModel { Value = "(0010,0010)" }, new EditTagModel { Value = "(0010,0020)" }]
+        TagsConfig = [new EditTagModel { Value = "(0010,0010)" }, new EditTagModel { Value = "(0010,0020)" }, new EditTagModel { Value = "(0008,0008)" }]
     };
 
     [Fact]
     public async Task Copy_mode_shows_the_sample_and_writes_its_tags_onto_a_folder_of_files()
     {
-        var root = await _processor.ProcessImportCopySourceFile(_sample);
-        Assert.Equal(("Li^Lei", _sample), (root!.DisplayName, root.FilePath));
+        var sample = Path.Combine(TestSetup.NewFolder(), "sample.dcm");
+        await TestSetup.CopyWithAsync(_sample, sample, d => d.AddOrUpdate(DicomTag.Parse("(0008,0008)"), "ORIGINAL", "PRIMARY"));
+        var root = await _processor.ProcessImportCopySourceFile(sample);
+        Assert.Equal(("Li^Lei", sample), (root!.DisplayName, root.FilePath));
 
         var target = TestSetup.NewFolder();
         Directory.CreateDirectory(Path.Combine(target, "sub"));
         File.Copy(Path.Combine(TestSetup.ImportFolder, "p2", "frames.dcm"), Path.Combine(target, "sub", "frames.dcm"));
         File.WriteAllText(Path.Combine(target, "sub", "note.txt"), "text");
 
-        await _processor.ProcessCopyOutputFileAsync(Config, _sample, target, new CancellationTokenSource());
+        await _processor.ProcessCopyOutputFileAsync(Config, sample, target, new CancellationTokenSource());
 
         var result = Directory.GetDirectories(target).Single(d => Path.GetFileName(d) != "sub");
         Assert.StartsWith("copy_", Path.GetFileName(result));
@@ -37,6 +39,9 @@ public class CopyTests
         var data = (await DicomFile.OpenAsync(Path.Combine(copied, "frames.dcm"))).Dataset;
         Assert.Equal(("Li^Lei", "P1", "头部"), (data.GetSingleValueOrDefault(DicomTag.PatientName, ""),
             data.GetSingleValueOrDefault(DicomTag.PatientID, ""), data.GetSingleValueOrDefault(DicomTag.StudyDescription, "")));
+        // A tag of several values is copied whole.
+        Assert.True(data.TryGetString(DicomTag.Parse("(0008,0008)"), out var imageType));
+        Assert.Equal("ORIGINAL\\PRIMARY", imageType);
         Assert.Equal("text", File.ReadAllText(Path.Combine(copied, "note.txt")));
     }
 

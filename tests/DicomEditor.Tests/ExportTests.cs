@@ -125,15 +125,59 @@ public class ExportTests
         UseSettings(characterSet: false, rename: false, group: true, copyNonDicom: false);
         var errors = new List<string>();
         _processor.ErrorOccurred += errors.Add;
-        await TestSetup.ImportAsync(_processor, Path.Combine(AppContext.BaseDirectory, "Data", "series"));
+        var import = TestSetup.NewFolder();
+        var series = Path.Combine(AppContext.BaseDirectory, "Data", "series");
+        foreach (var file in Directory.GetFiles(series))
+            File.Copy(file, Path.Combine(import, Path.GetFileName(file)));
+        // Folder names of dots alone would climb out of the export's folder.
+        await TestSetup.CopyWithAsync(Path.Combine(series, "a.dcm"), Path.Combine(import, "dots.dcm"), d => d
+            .AddOrUpdate(DicomTag.StudyID, "..").AddOrUpdate(DicomTag.SeriesDescription, "..")
+            .AddOrUpdate(DicomTag.StudyInstanceUID, "1.2.3.6"));
+        await TestSetup.ImportAsync(_processor, import);
 
         await _processor.ProcessOutputFileAsync(ConfigUtil.GetConfigInfoByNo("1"), true, _output, new CancellationTokenSource());
 
         var study = Directory.GetDirectories(_output, "S5", SearchOption.AllDirectories).Single();
         Assert.Equal(["Axial", "Axial_1"], Directory.GetDirectories(study).Select(Path.GetFileName).Order());
-        var error = Assert.Single(errors);
-        Assert.Contains("c.dcm", error);
-        Assert.EndsWith("Series description is missing in the DICOM dataset.", error);
+        Assert.Equal(2, errors.Count);
+        Assert.EndsWith("Series description is missing in the DICOM dataset.", errors.Single(e => e.Contains("c.dcm")));
+        Assert.EndsWith("The folder name is invalid after sanitization.", errors.Single(e => e.Contains("dots.dcm")));
+        Assert.Equal(2, Directory.GetFiles(_output, "*.dcm", SearchOption.AllDirectories).Length);
+    }
+
+    [Fact]
+    public async Task Without_renaming_or_grouping_same_named_files_of_two_folders_are_both_kept()
+    {
+        UseSettings(characterSet: false, rename: false, group: false, copyNonDicom: false);
+        var import = TestSetup.NewFolder();
+        Directory.CreateDirectory(Path.Combine(import, "x"));
+        Directory.CreateDirectory(Path.Combine(import, "y"));
+        File.Copy(Path.Combine(TestSetup.ImportFolder, "p1", "first.dcm"), Path.Combine(import, "x", "same.dcm"));
+        File.Copy(Path.Combine(TestSetup.ImportFolder, "p2", "frames.dcm"), Path.Combine(import, "y", "same.dcm"));
+        await TestSetup.ImportAsync(_processor, import);
+
+        await _processor.ProcessOutputFileAsync(ConfigUtil.GetConfigInfoByNo("1"), true, _output, new CancellationTokenSource());
+
+        var files = Directory.GetFiles(_output, "same.dcm", SearchOption.AllDirectories);
+        Assert.Equal(["1.2.3.1.1.1", "1.2.3.2.1.1"], files
+            .Select(f => DicomFile.OpenAsync(f).Result.Dataset.GetSingleValueOrDefault(DicomTag.SOPInstanceUID, "")).Order());
+    }
+
+    [Fact]
+    public void Masking_the_study_uid_keeps_two_studies_of_one_patient_apart()
+    {
+        var helper = new TagActionHelper();
+        var datasets = new[] { "1.2.3.1", "1.2.3.9", "1.2.3.1" }.Select(uid =>
+            DicomFile.OpenAsync(Path.Combine(TestSetup.ImportFolder, "p1", "first.dcm")).Result.Dataset
+                .AddOrUpdate(DicomTag.StudyInstanceUID, uid)).ToList();
+
+        foreach (var dataset in datasets)
+            helper.ApplyDataMasking([new EditTagModel { Value = "(0020,000D)", ActionCode = "U" }], dataset);
+
+        var uids = datasets.Select(d => d.GetSingleValueOrDefault(DicomTag.StudyInstanceUID, "")).ToList();
+        Assert.DoesNotContain("1.2.3.1", uids);
+        Assert.Equal(uids[0], uids[2]);
+        Assert.NotEqual(uids[0], uids[1]);
     }
 
     [Fact]

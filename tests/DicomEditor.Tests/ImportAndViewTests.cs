@@ -1,5 +1,6 @@
 using DicomEditor.Models;
 using DicomEditor.Utility;
+using FellowOakDicom;
 using Xunit;
 
 namespace DicomEditor.Tests;
@@ -37,6 +38,18 @@ public class ImportAndViewTests
         // Three images of four files: the text file is set aside, not counted as processed.
         Assert.Equal(3, progress.Max(p => p.Processed));
         Assert.All(progress, p => Assert.Equal(4, p.Total));
+    }
+
+    [Fact]
+    public async Task An_instance_number_beyond_16_bits_is_imported()
+    {
+        var folder = TestSetup.NewFolder();
+        await TestSetup.CopyWithAsync(Path.Combine(TestSetup.ImportFolder, "p1", "first.dcm"), Path.Combine(folder, "big.dcm"),
+            d => d.AddOrUpdate(DicomTag.InstanceNumber, "40000"));
+
+        var roots = await TestSetup.ImportAsync(_processor, folder);
+
+        Assert.Equal(40000, roots.SelectMany(TestSetup.Flatten).Single(n => n.Level == 3).InstanceNumber);
     }
 
     [Fact]

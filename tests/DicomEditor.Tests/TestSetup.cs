@@ -1,6 +1,7 @@
 using DicomEditor.Models;
 using DicomEditor.Utility;
 using DicomEditor.Views.Utility;
+using FellowOakDicom;
 using MaterialDesignThemes.Wpf;
 using Xunit;
 
@@ -45,6 +46,17 @@ internal static class TestSetup
         }
 
         return roots;
+    }
+
+    /// <summary>
+    /// Saves a copy of a DICOM file with the changes applied to its dataset.
+    /// </summary>
+    public static async Task CopyWithAsync(string source, string target, Action<DicomDataset> change)
+    {
+        var file = await DicomFile.OpenAsync(source);
+        change(file.Dataset);
+        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+        await file.SaveAsync(target);
     }
 
     public static IEnumerable<RootNode> Flatten(RootNode node) => node.Instances.SelectMany(Flatten).Prepend(node);

@@ -96,11 +96,12 @@ public partial class MaterialTitleBar
             ViewSettings.Default.MainWindowRestoreLeft = window.Left;
         }
 
-        // For example, a 1920x1040 work area makes the window 1920x1040 at (0,0).
+        // For example, a 1920x1040 work area below a 40-pixel top taskbar makes the window
+        // 1920x1040 at (0,40).
         window.Width = SystemParameters.WorkArea.Width;
         window.Height = SystemParameters.WorkArea.Height;
-        window.Left = 0;
-        window.Top = 0;
+        window.Left = SystemParameters.WorkArea.Left;
+        window.Top = SystemParameters.WorkArea.Top;
     }
 
     private void RestoreWindow(Window window)
@@ -123,8 +124,8 @@ public partial class MaterialTitleBar
         // work area goes to left 760, top 420.
         window.Width = window.DesiredSize.Width;
         window.Height = window.DesiredSize.Height;
-        window.Left = (SystemParameters.WorkArea.Width - window.DesiredSize.Width) / 2;
-        window.Top = (SystemParameters.WorkArea.Height - window.DesiredSize.Height) / 2;
+        window.Left = SystemParameters.WorkArea.Left + (SystemParameters.WorkArea.Width - window.DesiredSize.Width) / 2;
+        window.Top = SystemParameters.WorkArea.Top + (SystemParameters.WorkArea.Height - window.DesiredSize.Height) / 2;
     }
 
     public void TryManuallyExitMaximizedMode(Window window, SizeChangedEventArgs e)
