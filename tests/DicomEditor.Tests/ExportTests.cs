@@ -120,7 +120,7 @@ public class ExportTests
     }
 
     [Fact]
-    public async Task Grouping_numbers_a_taken_series_folder_and_reports_a_file_it_cannot_classify()
+    public async Task Grouping_numbers_a_taken_series_folder_and_reports_the_files_it_cannot_classify()
     {
         UseSettings(characterSet: false, rename: false, group: true, copyNonDicom: false);
         var errors = new List<string>();
