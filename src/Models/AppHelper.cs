@@ -19,20 +19,20 @@ public class AppHelper(ILogger logger, IWarningSystem warningSystem)
         {
             // Resolves the per-user config path; its parent folder is the versioned settings
             // directory and the one above that holds one folder per app build.
-            var exePath = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal).FilePath;
-            if (exePath == null)
+            var userConfigPath = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal).FilePath;
+            if (userConfigPath == null)
             {
                 return;
             }
 
-            var appFolderPath = exePath.Split('\\');
+            var pathParts = userConfigPath.Split('\\');
             // Drops the file name and the version folder, so this is the folder above the version
             // folder; a path with fewer than three parts is not handled here.
-            var settingsDirectory = string.Join(@"\", appFolderPath.Take(appFolderPath.Length - 2));
+            var settingsDirectory = string.Join(@"\", pathParts.Take(pathParts.Length - 2));
 
             // Keeps only the first two underscore-separated parts of the app folder name, e.g.
             // "App_Url_abc123" gives "App_Url", so a folder from another build still matches.
-            var appDirectoryTag = string.Join('_', appFolderPath[^3].Split('_').Take(2));
+            var appDirectoryTag = string.Join('_', pathParts[^3].Split('_').Take(2));
             _logger.LogInformation("Settings directory is {path}", settingsDirectory);
 
             if (Directory.Exists(settingsDirectory))
@@ -45,7 +45,7 @@ public class AppHelper(ILogger logger, IWarningSystem warningSystem)
             _logger.LogInformation("Settings directory does not exist. Finding another one");
             
             // One level higher than settingsDirectory, where sibling app folders sit.
-            var topDirectory = string.Join(@"\", appFolderPath.Take(appFolderPath.Length - 3));
+            var topDirectory = string.Join(@"\", pathParts.Take(pathParts.Length - 3));
             if (Directory.Exists(topDirectory))
             {
                 var directories = Directory.GetDirectories(topDirectory, "*", SearchOption.TopDirectoryOnly);

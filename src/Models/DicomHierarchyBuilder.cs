@@ -141,12 +141,12 @@ public class ConcurrentHierarchyBuilder
                 if (seriesNode.Instances.Count > 0)
                 {
                     seriesNode.Instances[0].IsSelected = true;
-                    foreach (var node1 in seriesNode.Instances)
+                    foreach (var instanceNode in seriesNode.Instances)
                     {
-                        node1.TotalFrame = seriesNode.InstanceCount;
+                        instanceNode.TotalFrame = seriesNode.InstanceCount;
                         // A number above the count falls back to position, e.g. numbers 1, 2, 50
                         // in a series of 3 give frames 1, 2, 3.
-                        node1.CurrentFrame = node1.InstanceNumber > node1.TotalFrame ? seriesNode.Instances.IndexOf(node1) + 1 : node1.InstanceNumber;
+                        instanceNode.CurrentFrame = instanceNode.InstanceNumber > instanceNode.TotalFrame ? seriesNode.Instances.IndexOf(instanceNode) + 1 : instanceNode.InstanceNumber;
                     }
                 }
 

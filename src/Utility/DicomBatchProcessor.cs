@@ -468,43 +468,43 @@ namespace DicomEditor.Utility
 
         public async Task<DicomImageInfoModel> GetImgInfoModel(DicomFile? currentFile, RootNode instance)
         {
-            DicomImageInfoModel _DicomImageInfo = new DicomImageInfoModel();
+            DicomImageInfoModel imageInfo = new DicomImageInfoModel();
             if (currentFile is null)
-                return _DicomImageInfo;
+                return imageInfo;
 
             await Task.Run(() =>
             {
                 // 处理主数据集Dataset
                 var dataset = currentFile.Dataset;
-                _DicomImageInfo.Image = new DicomImage(dataset);
-                _DicomImageInfo.PatientName = dataset.GetSingleValueOrDefault(DicomTag.PatientName, "UnName");
-                _DicomImageInfo.PatientId = dataset.GetSingleValueOrDefault(DicomTag.PatientID, "UnPatientID");
-                _DicomImageInfo.PatientSex = dataset.GetSingleValueOrDefault(DicomTag.PatientSex, "O");
-                _DicomImageInfo.PatientBirthDate = dataset.GetSingleValueOrDefault(DicomTag.PatientBirthDate, "UnKnown");
-                _DicomImageInfo.StudyDesc = dataset.GetSingleValueOrDefault(DicomTag.StudyDescription, "Study_None");
-                _DicomImageInfo.SeriesDesc = dataset.GetSingleValueOrDefault(DicomTag.SeriesDescription, "UnKnown");
-                _DicomImageInfo.ManufacturerModelName = dataset.GetSingleValueOrDefault(DicomTag.ManufacturerModelName, "UnKnown");
-                _DicomImageInfo.SeriesNum = dataset.GetSingleValueOrDefault(DicomTag.SeriesNumber, "0");
-                _DicomImageInfo.Rotation = dataset.GetSingleValueOrDefault(DicomTag.ImageRotation, 0);
-                _DicomImageInfo.HorizontalFlip = dataset.GetSingleValueOrDefault(DicomTag.ImageHorizontalFlip, "N");
-                _DicomImageInfo.InstitutionName = dataset.GetSingleValueOrDefault(DicomTag.InstitutionName, "UnKnown");
+                imageInfo.Image = new DicomImage(dataset);
+                imageInfo.PatientName = dataset.GetSingleValueOrDefault(DicomTag.PatientName, "UnName");
+                imageInfo.PatientId = dataset.GetSingleValueOrDefault(DicomTag.PatientID, "UnPatientID");
+                imageInfo.PatientSex = dataset.GetSingleValueOrDefault(DicomTag.PatientSex, "O");
+                imageInfo.PatientBirthDate = dataset.GetSingleValueOrDefault(DicomTag.PatientBirthDate, "UnKnown");
+                imageInfo.StudyDesc = dataset.GetSingleValueOrDefault(DicomTag.StudyDescription, "Study_None");
+                imageInfo.SeriesDesc = dataset.GetSingleValueOrDefault(DicomTag.SeriesDescription, "UnKnown");
+                imageInfo.ManufacturerModelName = dataset.GetSingleValueOrDefault(DicomTag.ManufacturerModelName, "UnKnown");
+                imageInfo.SeriesNum = dataset.GetSingleValueOrDefault(DicomTag.SeriesNumber, "0");
+                imageInfo.Rotation = dataset.GetSingleValueOrDefault(DicomTag.ImageRotation, 0);
+                imageInfo.HorizontalFlip = dataset.GetSingleValueOrDefault(DicomTag.ImageHorizontalFlip, "N");
+                imageInfo.InstitutionName = dataset.GetSingleValueOrDefault(DicomTag.InstitutionName, "UnKnown");
 
                 // 判断数据集是否为单帧
                 var pixelData = DicomPixelData.Create(dataset);
-                _DicomImageInfo.TotalFrame = pixelData.NumberOfFrames;
+                imageInfo.TotalFrame = pixelData.NumberOfFrames;
                 // A single-frame file takes its frame count and current frame from the tree node,
                 // so a series shown frame by frame keeps its position.
-                if (_DicomImageInfo.TotalFrame == 1)
+                if (imageInfo.TotalFrame == 1)
                 {
 
-                    _DicomImageInfo.IsSingeFrame = true;
-                    _DicomImageInfo.TotalFrame = instance.TotalFrame;
-                    _DicomImageInfo.SingeFrame = instance.CurrentFrame;
+                    imageInfo.IsSingeFrame = true;
+                    imageInfo.TotalFrame = instance.TotalFrame;
+                    imageInfo.SingeFrame = instance.CurrentFrame;
                 }
 
             });
 
-            return _DicomImageInfo;
+            return imageInfo;
         }
 
         private async Task<DicomFile?> GetDicomFile(string filePath)

@@ -91,7 +91,7 @@ public class DicomClassifier : IDisposable
 
         // Merges rather than replaces, so a concurrent writer for the same study does not lose the
         // value sets already recorded.
-        AddDictionaryValues1(_allFolderTags, dictionaryTag, innerFolder);
+        MergeDictionaryValues(_allFolderTags, dictionaryTag, innerFolder);
     }
 
     private string CreatePatientFolder(DicomDataset dataset, string studyUid)
@@ -113,12 +113,12 @@ public class DicomClassifier : IDisposable
             // Prefixing six zeros means the last-six-character slice below never runs past the
             // start, even for a UID shorter than six characters or a null one, which concatenates
             // as empty.
-            var patientId = "000000" + studyUid;
+            var paddedStudyUid = "000000" + studyUid;
             
             // The folder key is the patient name plus the last six characters of the Study
             // Instance UID, not the Patient ID tag; e.g. "Anonymous" and a UID ending in "123456"
             // give "Anonymous_123456".
-            CheckDictionary(dataset, studyUid, "Patient", SanitizeFolderName(patientName + "_" + patientId.Substring(patientId.Length - 6)), out string currentFolder);
+            CheckDictionary(dataset, studyUid, "Patient", SanitizeFolderName(patientName + "_" + paddedStudyUid.Substring(paddedStudyUid.Length - 6)), out string currentFolder);
 
             InitDictionary(dataset, studyUid, currentFolder, "Patient");
 
@@ -260,7 +260,7 @@ public class DicomClassifier : IDisposable
     /// On an existing key the value sets are unioned into the stored inner dictionary; a new key
     /// stores the passed instance itself.
     /// </summary>
-    private void AddDictionaryValues1(
+    private void MergeDictionaryValues(
         ConcurrentDictionary<string, ConcurrentDictionary<string, HashSet<string>>> dictionary,
         string key,
         ConcurrentDictionary<string, HashSet<string>> value)
@@ -275,14 +275,14 @@ public class DicomClassifier : IDisposable
                     existingSet.AddOrUpdate(
                         kvp.Key,
                         kvp.Value,
-                        (_, HashSet) =>
+                        (_, existingValues) =>
                         {
                             // HashSet is not thread-safe, so every mutation locks the set itself,
                             // matching the locks taken while reading in CheckDictionary.
-                            lock (HashSet)
+                            lock (existingValues)
                             {
-                                HashSet.UnionWith(kvp.Value);
-                                return HashSet;
+                                existingValues.UnionWith(kvp.Value);
+                                return existingValues;
                             }
                         });
                 }

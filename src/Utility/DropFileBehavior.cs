@@ -10,11 +10,11 @@ public class DropFileBehavior : Behavior<FrameworkElement>
 {
     public string[] Data
     {
-        get => (string[])GetValue(FilesProperty);
-        set => SetValue(FilesProperty, value);
+        get => (string[])GetValue(DataProperty);
+        set => SetValue(DataProperty, value);
     }
 
-    public static readonly DependencyProperty FilesProperty =
+    public static readonly DependencyProperty DataProperty =
         DependencyProperty.Register("Data", typeof(string[]), typeof(DropFileBehavior), new UIPropertyMetadata(null));
 
     protected override void OnAttached()

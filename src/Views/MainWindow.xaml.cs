@@ -28,17 +28,17 @@ public partial class MainWindow : Window
     public static readonly DependencyProperty WindowIsMaximizedProperty = DependencyProperty.Register("WindowIsMaximized", typeof(bool), typeof(MainWindow));
 
     private readonly ILogger _logger;
-    private readonly MainWindowViewModel _mainWindowView;
+    private readonly MainWindowViewModel _mainWindowViewModel;
 
     public MainWindow(Utility.IWarningSystem warningSystem, ILogger logger, IVersionUpdateManager versionUpdateManager)
     {
         InitializeComponent();
         warningSystem.SetSnackbar(MainWindowSnackbar);
         _logger = logger;
-        _mainWindowView = new MainWindowViewModel(warningSystem, logger, versionUpdateManager);
+        _mainWindowViewModel = new MainWindowViewModel(warningSystem, logger, versionUpdateManager);
         // Makes this window the owner used when EditTagConfigView is opened.
         WindowProvider.Register<EditTagConfigView>("", this);
-        DataContext = _mainWindowView;
+        DataContext = _mainWindowViewModel;
         // The view model is disposed only when the window closes, not when it is hidden.
         Closed += MainWindow_Closed;
         FocusVisualStyleClear.Init();
@@ -46,7 +46,7 @@ public partial class MainWindow : Window
 
     private void MainWindow_Closed(object? sender, EventArgs e)
     {
-        _mainWindowView.Dispose();
+        _mainWindowViewModel.Dispose();
     }
 
     private void MainWindow_OnSizeChanged(object sender, SizeChangedEventArgs e)
@@ -69,14 +69,14 @@ public partial class MainWindow : Window
 
         // Single-frame images have no frames to step through, so the wheel moves the grid
         // selection instead.
-        if (_mainWindowView.DicomImageInfo.IsSingeFrame)
+        if (_mainWindowViewModel.DicomImageInfo.IsSingeFrame)
         {
             DataGridPreviewMouseWheel(e.Delta);
             return;
         }
 
         // Scrolling down (negative delta) shows the next frame, scrolling up the previous one.
-        _mainWindowView.ShowPrevOrNextFrame(e.Delta < 0);
+        _mainWindowViewModel.ShowPrevOrNextFrame(e.Delta < 0);
     }
 
     private void Setting_Button_Click(object sender, RoutedEventArgs e)
@@ -86,22 +86,22 @@ public partial class MainWindow : Window
 
     private void Add_Button_OnClick(object sender, RoutedEventArgs e)
     {
-        _mainWindowView.EditTagConfig("add");
+        _mainWindowViewModel.EditTagConfig("add");
     }
 
     private void Edit_Button_OnClick(object sender, RoutedEventArgs e)
     {
-        _mainWindowView.EditTagConfig("edit");
+        _mainWindowViewModel.EditTagConfig("edit");
     }
 
     private void Delete_Button_OnClick(object sender, RoutedEventArgs e)
     {
-        _mainWindowView.EditTagConfig("del");
+        _mainWindowViewModel.EditTagConfig("del");
     }
 
     private void CancelButton_OnClick(object sender, RoutedEventArgs e)
     {
-        _mainWindowView.CancelImporting();
+        _mainWindowViewModel.CancelImporting();
     }
 
     private void DataGridOnSelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -109,7 +109,7 @@ public partial class MainWindow : Window
         // Only rows of type RootNode change the selection; empty or other selections are ignored.
         if (e.AddedItems.Count <= 0 || e.AddedItems[0] is not RootNode node) return;
 
-        _mainWindowView.SelectedDicomItem = _mainWindowView.GetInstance(node);
+        _mainWindowViewModel.SelectedDicomItem = _mainWindowViewModel.GetInstance(node);
     }
 
     private void DataGridPreviewMouseWheel(int delta)

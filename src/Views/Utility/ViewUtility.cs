@@ -26,29 +26,29 @@ public static class ViewUtility
     /// </summary>
     public static readonly Dictionary<string, FontFamily> DefaultFontFamilyDictionary;
 
-    private static readonly string FontFamily;
+    private static readonly string FontFamilyName;
 
-    private static readonly string ZhCh;
+    private static readonly string ZhCn;
 
     static ViewUtility()
     {
         DefaultFontFamilyDictionary = new Dictionary<string, FontFamily>();
-        FontFamily = "Source Han Sans SC VF";
-        ZhCh = "zh-CN";
+        FontFamilyName = "Source Han Sans SC VF";
+        ZhCn = "zh-CN";
         LoadFonts();
         // With no saved culture, the system tag is saved but the thread cultures are left as they
         // are; a saved culture is applied to both thread cultures instead.
         if (Properties.Settings.Default.CultureInfo == "")
         {
-            var ifetLangTag = CultureInfo.CurrentCulture.IetfLanguageTag;
+            var ietfLanguageTag = CultureInfo.CurrentCulture.IetfLanguageTag;
             // A system culture of zh-CN is saved, and used as the element language below, as
             // zh-Hans-CN.
-            if (ifetLangTag == ZhCh)
+            if (ietfLanguageTag == ZhCn)
             {
-                ifetLangTag = "zh-Hans-CN";
+                ietfLanguageTag = "zh-Hans-CN";
             }
 
-            Properties.Settings.Default.CultureInfo = ifetLangTag;
+            Properties.Settings.Default.CultureInfo = ietfLanguageTag;
         }
         else
         {
@@ -61,7 +61,7 @@ public static class ViewUtility
         // static constructor; it gives every FrameworkElement the saved language as its default.
         FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement),
             new FrameworkPropertyMetadata(XmlLanguage.GetLanguage(Properties.Settings.Default.CultureInfo)));
-        Properties.ViewSettings.Default.FontFamily = FontFamily;
+        Properties.ViewSettings.Default.FontFamily = FontFamilyName;
     }
 
     public static void LoadFonts()
@@ -74,24 +74,24 @@ public static class ViewUtility
         foreach (var fontFamily in Fonts.GetFontFamilies(new Uri("pack://application:,,,/DicomEditor;component/Resources/Fonts/"), ""))
         {
             logger.LogInformation("Font found from resource: " + fontFamily.Source);
-            if (fontFamily.FamilyNames.Select(familyName => familyName.Value).Contains(FontFamily))
+            if (fontFamily.FamilyNames.Select(familyName => familyName.Value).Contains(FontFamilyName))
             {
-                DefaultFontFamilyDictionary.Add(ZhCh, fontFamily);
+                DefaultFontFamilyDictionary.Add(ZhCn, fontFamily);
             }
         }
 
         foreach (var systemFont in Fonts.SystemFontFamilies)
         {
-            if (systemFont.Source != FontFamily)
+            if (systemFont.Source != FontFamilyName)
             {
                 continue;
             }
 
             // TryAdd keeps an entry from the bundled fonts, so an installed font is used only when
             // no resource matched.
-            if (DefaultFontFamilyDictionary.TryAdd(ZhCh, systemFont))
+            if (DefaultFontFamilyDictionary.TryAdd(ZhCn, systemFont))
             {
-                logger.LogInformation("Using " + systemFont.Source + " for " + ZhCh);
+                logger.LogInformation("Using " + systemFont.Source + " for " + ZhCn);
             }
         }
     }
