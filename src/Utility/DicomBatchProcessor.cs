@@ -453,7 +453,6 @@ namespace DicomEditor.Utility
         {
             // 添加等待选择数据状态检查
             var dicomItems = new List<DicomItemsModel>();
-            dicomItems.Clear();
             if (currentFile is null)
                 return dicomItems;
             await Task.Run(() =>

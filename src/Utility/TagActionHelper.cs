@@ -142,7 +142,7 @@ namespace DicomEditor.Utility
 
                     switch (tag.Value)
                     {
-                        case $"(0008,0080)":
+                        case "(0008,0080)":
                             value = "Anonymous";
                             break;
                         case "(0008,0018)":
@@ -275,9 +275,7 @@ namespace DicomEditor.Utility
                     values.Add(value);
                 }
             }
-            var newKey = string.Join("", values);
-
-            return newKey;
+            return string.Join("", values);
         }
 
         public void ResetTagDictionary()

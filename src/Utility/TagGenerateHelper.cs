@@ -36,13 +36,13 @@ namespace DicomEditor.Utility
                     return DateTime.Now.ToString("HHmmss");
 
                 case "IS":
-                    return (rd.Next(0, 1000000)).ToString();
+                    return rd.Next(0, 1000000).ToString();
 
                 case "LO":
                     return GenerateGuidString();
 
                 case "PN":
-                    return GeneratePatientNameTag(currentTagValue); ;
+                    return GeneratePatientNameTag(currentTagValue);
 
                 case "SH":
                     // The characters of studyId+currentId are resampled at random, so the result
@@ -73,9 +73,8 @@ namespace DicomEditor.Utility
         public static string GenerateRandomCodeString(int length)
         {
             var random = new Random();
-            var code = new string(Enumerable.Repeat("ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789_", length)
+            return new string(Enumerable.Repeat("ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789_", length)
                 .Select(s => s[random.Next(s.Length)]).ToArray());
-            return code;
         }
 
         /// <summary>
@@ -97,8 +96,7 @@ namespace DicomEditor.Utility
             }
 
             var random = new Random();
-            var code = new string(Enumerable.Repeat(baseString, length).Select(s => s[random.Next(s.Length)]).ToArray());
-            return code;
+            return new string(Enumerable.Repeat(baseString, length).Select(s => s[random.Next(s.Length)]).ToArray());
         }
 
         public static string GenerateSecureNumericUid()
@@ -129,7 +127,7 @@ namespace DicomEditor.Utility
 
             // 最终保险处理（理论上不会超过 64）
             // 生成的根UID前缀
-            result = ("1.2." + result);
+            result = "1.2." + result;
             // Caps the UID at 64 characters.
             if (result.Length > 64)
             {

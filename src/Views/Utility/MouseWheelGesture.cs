@@ -30,12 +30,11 @@ public class MouseWheelGesture : MouseGesture
             return false;
         }
 
-        if (inputEventArgs is not MouseWheelEventArgs)
+        if (inputEventArgs is not MouseWheelEventArgs wheelEventArgs)
         {
             return false;
         }
 
-        var wheelEventArgs = inputEventArgs as MouseWheelEventArgs;
         // A Delta of 120 matches Up, -120 matches Down, and None matches only a zero delta.
         return Direction switch
         {
