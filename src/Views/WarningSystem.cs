@@ -58,26 +58,7 @@ public class WarningSystem : IWarningSystem
     public bool? ShowDialog(WarningWindowKind kind, bool waitForResponse, string index, params object[] args)
     {
         _logger.LogInformation("Showing dialog {index}", index);
-        // When no resource has this key, the key itself becomes the format text.
-        var message = Application.Current.TryFindResource(index);
-        if (message != null)
-        {
-            index = $"{message}";
-        }
-
-        var showMessage = index;
-        try
-        {
-            // A mismatch such as "{1}" with one argument throws FormatException, and the
-            // unformatted text is shown.
-            showMessage = string.Format(index, args);
-        }
-        catch
-        {
-            // Ignore
-        }
-
-        return ShowDialogString(kind, waitForResponse, showMessage);
+        return ShowDialogString(kind, waitForResponse, FormatMessage(index, args));
     }
 
     public void AddSnackbarMessage(TimeSpan duration, string index, params object[] args)
@@ -109,8 +90,8 @@ public class WarningSystem : IWarningSystem
     }
 
     /// <summary>
-    /// The resource text for the key, else the key itself, formatted with args as ShowDialog does;
-    /// a format mismatch leaves the text unformatted.
+    /// The resource text for the key, else the key itself, formatted with args. A mismatch such as
+    /// "{1}" with one argument throws, and the unformatted text is used.
     /// </summary>
     private static string FormatMessage(string index, object[] args)
     {
@@ -119,7 +100,7 @@ public class WarningSystem : IWarningSystem
         {
             return string.Format(message, args);
         }
-        catch (FormatException)
+        catch
         {
             return message;
         }
